@@ -59,6 +59,25 @@ public sealed partial class TicketValidator
         _voiceReplay.Consume(ticket.OrgId, ticket.ProfileId, ticket.TicketId, ticket.ExpiresAt, now.ToUnixTimeSeconds());
         return ticket;
     }
+    private VoiceTicket Validate(string token, DateTimeOffset now)
+    {
+        try
+        {
+            var ticket = VoiceProtocol.Decode<VoiceTicket>(ReadSigned(token, _publicKeys));
+            var current = now.ToUnixTimeSeconds();
+            // Voice tickets keep the administration time window, and every grant must be one the
+            // relay accepts.
+            if (ticket.Issuer != _issuer || ticket.Audience != "zenlatec-voice" || ticket.ProfileId == Guid.Empty || ticket.OrgId == Guid.Empty ||
+                ticket.SessionId == Guid.Empty || ticket.TicketId == Guid.Empty || ticket.IssuedAt > current + 5 || ticket.IssuedAt < current - 35 ||
+                ticket.ExpiresAt <= current || ticket.ExpiresAt <= ticket.IssuedAt || ticket.ExpiresAt > ticket.IssuedAt + 30 || !ticket.Nets.All(AcceptsNetwork)) throw new VoiceAuthException();
+            return ticket;
+        }
+        catch (VoiceAuthException) { throw; }
+        catch (Exception error) when (error is System.Text.Json.JsonException or FormatException or CryptographicException or InvalidOperationException or KeyNotFoundException or ArgumentException or InvalidDataException or NullReferenceException)
+        {
+            throw new VoiceAuthException();
+        }
+    }
     public static string Base64(ReadOnlySpan<byte> bytes) => Convert.ToBase64String(bytes, Base64FormattingOptions.None).TrimEnd('=').Replace('+', '-').Replace('/', '_');
     public AdministrationTicket ConsumeAdministration(string token, string action, ReadOnlySpan<byte> body, DateTimeOffset now)
     {
@@ -67,22 +86,7 @@ public sealed partial class TicketValidator
             // Only these three actions are accepted, and the token and body sizes are limited
             // before any parsing happens.
             if (token.Length is < 80 or > 2048 || body.Length is < 2 or > 2048 || action is not ("state" or "revoke" or "network-access")) throw new VoiceAuthException();
-            var parts = token.Split('.');
-            if (parts.Length != 3) throw new VoiceAuthException();
-            using var header = System.Text.Json.JsonDocument.Parse(Unbase64(parts[0]));
-            var root = header.RootElement;
-            // The header must have exactly alg, typ and kid, which blocks extra fields such as
-            // embedded keys.
-            if (root.EnumerateObject().Count() != 3 || root.GetProperty("alg").GetString() != "ES256" || root.GetProperty("typ").GetString() != "JWT") throw new VoiceAuthException();
-            var kid = root.GetProperty("kid").GetString();
-            if (kid is null || !_administrationKeys.TryGetValue(kid, out var publicKey)) throw new VoiceAuthException();
-            using var ecdsa = ECDsa.Create();
-            ecdsa.ImportFromPem(publicKey.AsSpan());
-            var signature = Unbase64(parts[2]);
-            // An ES256 signature is raw r||s, 32 bytes each, so any length other than 64 is
-            // rejected before verification.
-            if (signature.Length != 64 || !ecdsa.VerifyData(Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]), signature, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation)) throw new VoiceAuthException();
-            var ticket = VoiceProtocol.Decode<AdministrationTicket>(Unbase64(parts[1]));
+            var ticket = VoiceProtocol.Decode<AdministrationTicket>(ReadSigned(token, _administrationKeys));
             var current = now.ToUnixTimeSeconds();
             string bodyHash = Convert.ToHexStringLower(SHA256.HashData(body));
             // The ticket is bound to this action and the SHA-256 of this body, and lives at most
@@ -100,6 +104,28 @@ public sealed partial class TicketValidator
         {
             throw new VoiceAuthException();
         }
+    }
+    /// <summary>
+    /// Checks the header and the ES256 signature against one key set and returns the payload.
+    /// </summary>
+    private static byte[] ReadSigned(string token, IReadOnlyDictionary<string, string> keys)
+    {
+        var parts = token.Split('.');
+        if (parts.Length != 3) throw new VoiceAuthException();
+        using var header = System.Text.Json.JsonDocument.Parse(Unbase64(parts[0]));
+        var root = header.RootElement;
+        // The header must have exactly alg, typ and kid, which blocks extra fields such as
+        // embedded keys.
+        if (root.EnumerateObject().Count() != 3 || root.GetProperty("alg").GetString() != "ES256" || root.GetProperty("typ").GetString() != "JWT") throw new VoiceAuthException();
+        var kid = root.GetProperty("kid").GetString();
+        if (kid is null || !keys.TryGetValue(kid, out var publicKey)) throw new VoiceAuthException();
+        using var ecdsa = ECDsa.Create();
+        ecdsa.ImportFromPem(publicKey.AsSpan());
+        var signature = Unbase64(parts[2]);
+        // An ES256 signature is raw r||s, 32 bytes each, so any length other than 64 is
+        // rejected before verification.
+        if (signature.Length != 64 || !ecdsa.VerifyData(Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]), signature, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation)) throw new VoiceAuthException();
+        return Unbase64(parts[1]);
     }
     private static byte[] Unbase64(string value)
     {

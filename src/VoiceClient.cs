@@ -105,8 +105,8 @@ public sealed class VoiceClient : IAsyncDisposable
         {
             if (preferQuic)
             {
-                try { wire = await QuicWire.ConnectAsync(endpoint, cancel.Token); }
-                catch (Exception error) when (error is QuicException or SocketException or IOException)
+                try { wire = await QuicWire.ConnectAsync(endpoint, testCertificateSha256, cancel.Token); }
+                catch (Exception error) when (error is QuicException or SocketException or IOException or NotSupportedException)
                 {
                     // If the 6 s budget or the caller cancelled, the error propagates instead of
                     // falling back to WebSocket.
@@ -114,10 +114,10 @@ public sealed class VoiceClient : IAsyncDisposable
                     wire = null;
                 }
             }
-            wire ??= await WebSocketWire.ConnectAsync(endpoint, cancel.Token, testCertificateSha256);
+            wire ??= await WebSocketWire.ConnectAsync(endpoint, testCertificateSha256, cancel.Token);
             var welcome = await wire.ReceiveAsync(cancel.Token);
             if (welcome.Kind != WireKind.Control) throw new VoiceAuthException();
-            var first = VoiceProtocol.Decode<ServerControl>(welcome.Payload);
+            var first = VoiceProtocol.Decode<ServerControl>(welcome.Data);
             // The first welcome must be unsolicited (no request id), with a positive sequence and
             // a non-negative server time. Its session must match any media bundle.
             if (first is not { Kind: "welcome" } || first.Sequence is not > 0 || first.RequestId != null ||
@@ -126,11 +126,11 @@ public sealed class VoiceClient : IAsyncDisposable
             // The ticket is presented as a renew right away. Only the server's reply to this
             // request unlocks the client.
             var selector = new ClientControl("renew", ticket,
-                RequestId: Guid.NewGuid(), ActiveNetId: participantNetId);
+                RequestId: Guid.NewGuid(), ParticipantNetId: participantNetId);
             await wire.SendAsync(new WireMessage(WireKind.Control, VoiceProtocol.Encode(selector)), cancel.Token);
             var update = await wire.ReceiveAsync(cancel.Token);
             if (update.Kind != WireKind.Control) throw new VoiceAuthException();
-            var welcome2 = VoiceProtocol.Decode<ServerControl>(update.Payload);
+            var welcome2 = VoiceProtocol.Decode<ServerControl>(update.Data);
             if (welcome2?.Kind == "error")
             {
                 var error = welcome2.Error;
@@ -226,7 +226,7 @@ public sealed class VoiceClient : IAsyncDisposable
         deadline.CancelAfter(100);
         try
         {
-            await _wire.SendAsync(new WireMessage(WireKind.VoiceUnreliable, frame.Encode()), deadline.Token);
+            await _wire.SendAsync(new WireMessage(WireKind.Audio, frame.Encode()), deadline.Token);
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested && !_stop.IsCancellationRequested && Transport == "quic-tls13")
         {
@@ -322,8 +322,8 @@ public sealed class VoiceClient : IAsyncDisposable
             if (_cipher is not null)
             {
                 if (media is null) throw new VoiceAuthException();
-                // The new media is staged, not committed. The finally block always cancels the
-                // stage, so it never outlives this call.
+                // The new media is staged until the relay accepts the renew. The finally block
+                // always cancels the stage, so it never outlives this call.
                 _cipher.Stage(media);
             }
             var requestId = Guid.NewGuid();
@@ -332,10 +332,13 @@ public sealed class VoiceClient : IAsyncDisposable
             var start = Environment.TickCount64;
             var participantNetId = changeSelection ? selected : _participantNetId;
             await _wire.SendAsync(new WireMessage(WireKind.Control, VoiceProtocol.Encode(new ClientControl(
-                "renew", ticket, RequestId: requestId, ActiveNetId: participantNetId))), deadline.Token);
-            await reply.Task.WaitAsync(deadline.Token);
+                "renew", ticket, RequestId: requestId, ParticipantNetId: participantNetId))), deadline.Token);
+            var installed = await reply.Task.WaitAsync(deadline.Token);
             // The selection is recorded only after the server accepted the renew.
             _participantNetId = participantNetId;
+            // The staged media is committed against the renewed grants. A bundle they refuse
+            // throws here and the finally block drops it, so the old keys stay in use.
+            if (installed) _cipher?.Commit(State.Nets);
             // Round-trip time here includes the whole renew exchange, not only the network.
             Interlocked.Exchange(ref _roundTripMs, Environment.TickCount64 - start);
         }
@@ -386,7 +389,7 @@ public sealed class VoiceClient : IAsyncDisposable
             var start = Environment.TickCount64;
             var probe = new VoiceFrame(VoiceProtocol.MediaProbeId, Guid.Empty, 0,
                 DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + Interlocked.Read(ref _clockOffset), nonce);
-            await _wire.SendAsync(new WireMessage(WireKind.VoiceUnreliable, probe.Encode()), deadline.Token);
+            await _wire.SendAsync(new WireMessage(WireKind.Audio, probe.Encode()), deadline.Token);
             await reply.Task.WaitAsync(deadline.Token);
             return Environment.TickCount64 - start;
         }
@@ -422,7 +425,7 @@ public sealed class VoiceClient : IAsyncDisposable
                 var message = await _wire.ReceiveAsync(_stop.Token);
                 if (message.Kind == WireKind.Control)
                 {
-                    var control = VoiceProtocol.Decode<ServerControl>(message.Payload)!;
+                    var control = VoiceProtocol.Decode<ServerControl>(message.Data)!;
                     var ourRenewal = control.RequestId != null;
                     // Only unsolicited messages move the clock, by 1/8 of the new error. Example:
                     // an offset of 800 and a new sample of 0 give 700.
@@ -433,6 +436,7 @@ public sealed class VoiceClient : IAsyncDisposable
                         Interlocked.Exchange(ref _clockOffset, (currentOffset * 7 + adjusted) / 8);
                     }
                     var renewAccepted = false;
+                    var renewInstalled = false;
                     var probeAccepted = false;
                     // Solicited replies need a positive sequence. Errors and unsolicited messages
                     // always count as valid.
@@ -487,11 +491,10 @@ public sealed class VoiceClient : IAsyncDisposable
                                 SupportedCiphers = State.SupportedCiphers,
                                 DevelopmentSession = State.DevelopmentSession
                             };
-                            // A frequency key that the synthetic grant rejects is dropped when a
-                            // renewal is accepted. The swap happens under the changing flag.
-                            if (_frequencyKey is not null && !FrequencyGrants.CanUseFrequencyKey(new NetGrant(
-                                    _frequencyKey.NetId, "Closed", "Closed", null, "switching", false,
-                                    "Closed", FrequencyGrants.FullMask)))
+                            // A frequency key whose net the renewed grants no longer hold, or no
+                            // longer allow a key on, is dropped. The swap happens under the
+                            // changing flag.
+                            if (_frequencyKey is { } frequencyKey && !control.Nets.Any(n => n.Id == frequencyKey.NetId && FrequencyGrants.CanUseFrequencyKey(n)))
                                 lock (_frequencySync)
                                 {
                                     _frequencyChanging = true;
@@ -500,10 +503,11 @@ public sealed class VoiceClient : IAsyncDisposable
                                     _frequencyChanging = false;
                                 }
                             Interlocked.Exchange(ref _state, preserved);
+                            renewInstalled = control.Kind == "welcome";
                         }
                         if (renewAccepted && control.RequestId == _pendingRenewal?.RequestId)
                         {
-                            lock (_sequences) if (_pendingRenewal?.RequestId == control.RequestId) _pendingRenewal.Value.Reply.TrySetResult(true);
+                            lock (_sequences) if (_pendingRenewal?.RequestId == control.RequestId) _pendingRenewal.Value.Reply.TrySetResult(renewInstalled);
                         }
                     }
                     if (probeValid)
@@ -519,13 +523,8 @@ public sealed class VoiceClient : IAsyncDisposable
                         {
                             if (_pendingRoster is { } roster && roster.RequestId == control.RequestId)
                             {
-                                if (control.Kind == "error") roster.Reply.TrySetException(new VoiceAuthException());
-                                else roster.Reply.TrySetResult(new ChannelRoster(
-                                    control.SearchQuery ?? "", control.SearchPage ?? 0, Math.Max(1, control.SearchPages ?? 1),
-                                control.SearchTotal ?? control.Participants.Length,
-                                    [.. control.Participants.Select(p => new ReadableCallSign(
-                                        p.RadioCallSign ?? p.CallSign, p.RadioDisplayName ?? p.DisplayName,
-                                        p.RadioPhoneticCallSign ?? p.PhoneticCallSign))]));
+                                if (control is { Kind: "roster", Roster: { } result }) roster.Reply.TrySetResult(result);
+                                else roster.Reply.TrySetException(new VoiceAuthException());
                             }
                         }
                     }
@@ -570,10 +569,10 @@ public sealed class VoiceClient : IAsyncDisposable
                     }
                     continue;
                 }
-                if (message.Kind != WireKind.VoiceUnreliable) continue;
+                if (message.Kind != WireKind.Audio) continue;
                 try
                 {
-                    var frame = VoiceFrame.Decode(message.Payload);
+                    var frame = VoiceFrame.Decode(message.Data);
                     if (frame.NetId == VoiceProtocol.MediaProbeId)
                     {
                         if (_pendingMediaProbe is { } pending && frame.Opus.SequenceEqual(pending.Nonce))
@@ -582,14 +581,10 @@ public sealed class VoiceClient : IAsyncDisposable
                     }
                     var current = State;
                     var grant = current.Nets.FirstOrDefault(n => n.Id == frame.NetId);
-                    // A frame is dropped if its net is not granted, its route epoch is 0, its
-                    // timestamp is non-positive, or its timestamp is more than 10 s ahead of local
-                    // time.
-                    if (grant is null || frame.RouteEpoch == 0 || frame.Timestamp <= 0 || frame.Timestamp > DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 10_000) continue;
-                    // Channel nets with a transmit mask only accept frames from this organization
-                    // and session.
-                    if (grant.Scope == "channel" && grant.TransmitMask != 0 && (frame.OrgId != current.OrgId || frame.SessionId != current.SessionId))
-                        continue;
+                    // A frame is dropped if its net is not granted, its sequence is 0 (only the
+                    // media probe uses 0), its timestamp is non-positive, or its timestamp is more
+                    // than 10 s ahead of local time.
+                    if (grant is null || frame.Sequence == 0 || frame.SentAt <= 0 || frame.SentAt > DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 10_000) continue;
                     var opened = OpenMedia(frame, grant);
                     if (opened is null) continue;
                     frame = opened;

@@ -39,6 +39,16 @@ public sealed class FrequencyCipher : IDisposable {
       return null;
     }
   }
+  public VoiceFrame Protect(VoiceFrame frame) {
+    if (frame.Opus.Length is < 1 or > 1275) throw new VoiceAuthException();
+    var sealed_ = new byte[HeaderBytes + frame.Opus.Length];
+    "OVE1"u8.CopyTo(sealed_);
+    RandomNumberGenerator.Fill(sealed_.AsSpan(4, 12));
+    Span<byte> aad = stackalloc byte[84]; WriteAssociatedData(frame, aad);
+    using var gcm = new AesGcm(_key, 16);
+    gcm.Encrypt(sealed_.AsSpan(4, 12), frame.Opus, sealed_.AsSpan(HeaderBytes), sealed_.AsSpan(16, 16), aad);
+    return frame with { Opus = sealed_ };
+  }
   static void WriteAssociatedData(VoiceFrame frame, Span<byte> data) {
     "OVE1"u8.CopyTo(data); int ignored;
     frame.NetId.TryWriteBytes(data.Slice(4, 16), true, out ignored);
