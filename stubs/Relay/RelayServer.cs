@@ -123,7 +123,8 @@ public sealed class RelayServer : IAsyncDisposable
                     control.Features == FrequencyGrants.FrequencyKeyFeature ? "frequency-key-supported" : "welcome", control.RequestId));
                 return;
             case "frequency-key":
-                var keyed = ticket?.Nets.FirstOrDefault(n => n.Id == control.NetId) is { } grant && FrequencyGrants.CanUseFrequencyKey(grant);
+                // Clearing the key (Enabled false, no net) always succeeds.
+                var keyed = control.Enabled == false || ticket?.Nets.FirstOrDefault(n => n.Id == control.NetId) is { } grant && FrequencyGrants.CanUseFrequencyKey(grant);
                 await SendAsync(connection, Control(connection, keyed ? "frequency-key-set" : "frequency-key-unavailable", control.RequestId));
                 return;
             case "roster":

@@ -61,10 +61,15 @@ public class VoiceJobTests
         var carol = await loop.ConnectAsync("Carol", [frequency]);
         await alice.Client.SetFrequencyKeyAsync(frequency.Id, key, CancellationToken.None);
         await bob.Client.SetFrequencyKeyAsync(frequency.Id, key, CancellationToken.None);
+        // A renewal that still grants the keyed net keeps the key.
+        await alice.Client.RenewAsync(loop.Ticket(alice), CancellationToken.None, loop.Issuer.Media(loop.Org, alice.Profile, alice.Session, 1, [frequency]));
         Assert.Equal(frequency.Id, alice.Client.FrequencyKeyNetId);
         await alice.Client.TransmitAsync(frequency.Id, new byte[] { 6 });
         Assert.Equal(new byte[] { 6 }, (await Loopback.HeardAsync(bob.Client)).Opus);
         await Loopback.AssertSilentAsync(carol.Client);
+        await alice.Client.SetFrequencyKeyAsync(null, null, CancellationToken.None);
+        Assert.Null(alice.Client.FrequencyKeyNetId);
+        Assert.True(alice.Client.Connected);
     }
 
     [Fact]
