@@ -77,8 +77,8 @@ public sealed class RelayServer : IAsyncDisposable
 
     private async Task ServeAsync(WebSocket socket)
     {
-        // The oldest session the issuer minted and no connection used yet, else a fresh one.
-        var connection = new Connection(new WebSocketWire(socket), _issuer.Sessions.TryDequeue(out var session) ? session : Guid.NewGuid());
+        // The newest session the issuer minted and no connection used yet, else a fresh one.
+        var connection = new Connection(new WebSocketWire(socket), _issuer.Sessions.TryPop(out var session) ? session : Guid.NewGuid());
         _connections[connection] = 0;
         try
         {

@@ -14,8 +14,8 @@ public sealed class TicketIssuer : IDisposable
     private readonly ECDsa _voice = ECDsa.Create(ECCurve.NamedCurves.nistP256);
     private readonly ECDsa _administration = ECDsa.Create(ECCurve.NamedCurves.nistP256);
     private readonly ConcurrentDictionary<(Guid Org, Guid Net, long Epoch), string> _mediaKeys = new();
-    /// <summary>Sessions minted and not yet given to a relay connection, oldest first.</summary>
-    internal readonly ConcurrentQueue<Guid> Sessions = new();
+    /// <summary>Sessions minted and not yet given to a relay connection, newest on top.</summary>
+    internal readonly ConcurrentStack<Guid> Sessions = new();
     /// <summary>Private radio access strings, with the account each stands for and whether it may organize and manage nets.</summary>
     internal readonly ConcurrentDictionary<string, (ParticipantAccount Account, bool Organize)> Access = new();
 
@@ -26,7 +26,7 @@ public sealed class TicketIssuer : IDisposable
     public Guid NewSession()
     {
         var session = Guid.NewGuid();
-        Sessions.Enqueue(session);
+        Sessions.Push(session);
         return session;
     }
 

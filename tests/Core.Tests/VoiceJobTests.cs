@@ -1,4 +1,6 @@
+using System.Net.WebSockets;
 using System.Security.Cryptography;
+using Stubs;
 using ZenlaTec.Core;
 
 namespace Core.Tests;
@@ -11,6 +13,9 @@ public class VoiceJobTests
     public async Task ConnectFallsBackToWebSocketAndRefusesASpentTicket()
     {
         await using var loop = await Loopback.StartAsync();
+        var mallory = TicketIssuer.Ticket(loop.Org, Guid.NewGuid(), loop.Issuer.NewSession(), "Mallory", [Plain]);
+        await Assert.ThrowsAsync<WebSocketException>(() => VoiceClient.ConnectAsync(loop.Relay.Origin, loop.Issuer.Sign(mallory), false,
+            CancellationToken.None, Convert.ToHexString(new byte[32])));
         var alice = await loop.ConnectAsync("Alice", [Plain], preferQuic: true);
         Assert.Equal("websocket-tls", alice.Client.Transport);
         Assert.Equal([Plain], alice.Client.State.Nets);
