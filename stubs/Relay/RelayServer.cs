@@ -183,7 +183,7 @@ public sealed class RelayServer : IAsyncDisposable
         {
             await SendAsync(connection, Control(connection, "goodbye", null));
             try { await connection.Wire.CloseAsync(CancellationToken.None); }
-            catch (Exception error) when (error is WebSocketException or ObjectDisposedException) { }
+            catch (Exception error) when (error is WebSocketException or ObjectDisposedException or OperationCanceledException) { }
         }
         // Cancelling a receive aborts its socket and drops unsent output, so each connection gets a
         // moment to take its goodbye and close first.
