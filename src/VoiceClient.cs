@@ -98,6 +98,7 @@ public sealed class VoiceClient : IAsyncDisposable
     public static async Task<VoiceClient> ConnectAsync(Uri endpoint, string ticket, bool preferQuic, CancellationToken ct, string? testCertificateSha256 = null, MediaBundle? media = null, IParticipantMedia? participantMedia = null, Guid? participantNetId = null)
     {
         IVoiceWire? wire = null;
+        VoiceClient? client = null;
         using var cancel = CancellationTokenSource.CreateLinkedTokenSource(ct);
         // The whole handshake (transport connect, welcome, renew reply) must finish within 6 s.
         cancel.CancelAfter(6000);
@@ -154,7 +155,7 @@ public sealed class VoiceClient : IAsyncDisposable
             // A preselected net must be one the grant lets this client transmit on.
             if (welcome2.SelectedNet is { } selectedNet && welcome2.Nets.FirstOrDefault(n => n.Id == selectedNet)?.CanTransmit != true)
                 throw new VoiceAuthException();
-            var client = new VoiceClient(wire, welcome2, media, participantMedia);
+            client = new VoiceClient(wire, welcome2, media, participantMedia);
             client._participantNetId = participantNetId;
             // The ping is sent but not awaited. Its reply arrives in the receive loop, where no
             // probe is pending.
@@ -164,8 +165,9 @@ public sealed class VoiceClient : IAsyncDisposable
         catch
         {
             // Any failure after the wire opened closes it, so a half-built connection is never
-            // left open.
-            if (wire != null) await wire.DisposeAsync();
+            // left open. A client already built is disposed whole, with its wire.
+            if (client != null) await client.DisposeAsync();
+            else if (wire != null) await wire.DisposeAsync();
             throw;
         }
     }
@@ -333,12 +335,14 @@ public sealed class VoiceClient : IAsyncDisposable
             var participantNetId = changeSelection ? selected : _participantNetId;
             await _wire.SendAsync(new WireMessage(WireKind.Control, VoiceProtocol.Encode(new ClientControl(
                 "renew", ticket, RequestId: requestId, ParticipantNetId: participantNetId))), deadline.Token);
-            var installed = await reply.Task.WaitAsync(deadline.Token);
+            // A reply that installed no state (an error, or a welcome that failed the install
+            // checks) fails the renew, so the selection and staged media are not kept.
+            if (!await reply.Task.WaitAsync(deadline.Token)) throw new VoiceAuthException();
             // The selection is recorded only after the server accepted the renew.
             _participantNetId = participantNetId;
             // The staged media is committed against the renewed grants. A bundle they refuse
             // throws here and the finally block drops it, so the old keys stay in use.
-            if (installed) _cipher?.Commit(State.Nets);
+            _cipher?.Commit(State.Nets);
             // Round-trip time here includes the whole renew exchange, not only the network.
             Interlocked.Exchange(ref _roundTripMs, Environment.TickCount64 - start);
         }
@@ -595,7 +599,8 @@ public sealed class VoiceClient : IAsyncDisposable
                 }
             }
         }
-        catch (Exception) { }
+        // A failed wire, a remote close or an undecodable message ends the session too.
+        catch (Exception) { _stop.Cancel(); }
         finally { _frames.Writer.TryComplete(); }
     }
 

@@ -140,9 +140,12 @@ public class PrivateNetTests
         await using var enrolled = await Enrolled.StartAsync();
         var (organizer, member, net) = (enrolled.Organizer, enrolled.Member, enrolled.Net);
         var (speaker, listener) = await enrolled.TuneAsync();
+        var before = await member.ControlAsync("list", null);
         await organizer.ControlAsync("remove", net, account: member.Account);
         Assert.Empty(Json(await member.ControlAsync("list", null)).GetProperty("Rooms").EnumerateArray());
         Assert.False(member.Session.Media.HasPin(net));
+        // A list taken earlier still reads as it was, since it asked the worker while it held the gate.
+        Assert.True(Json(before).GetProperty("Rooms")[0].GetProperty("Ready").GetBoolean());
         await speaker.TransmitAsync(net, new byte[] { 9 });
         await Loopback.AssertSilentAsync(listener);
     }

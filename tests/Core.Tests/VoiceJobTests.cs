@@ -97,10 +97,14 @@ public class VoiceJobTests
         var bob = await loop.ConnectAsync("Bob", [Plain]);
         var changed = false;
         alice.Client.StateChanged += _ => changed = true;
+        // A renewal whose welcome grants no nets is not installed, and the call says so.
+        var empty = loop.Issuer.Sign(TicketIssuer.Ticket(loop.Org, alice.Profile, alice.Session, alice.Name, []));
+        await Assert.ThrowsAsync<VoiceAuthException>(() => alice.Client.RenewAsync(empty, CancellationToken.None));
+        Assert.Equal([Plain], alice.Client.State.Nets);
         var spent = loop.Ticket(alice);
         await alice.Client.RenewAsync(spent, CancellationToken.None);
-        try { await alice.Client.RenewAsync(spent, CancellationToken.None); }
-        catch (OperationCanceledException) { }
+        var refused = await Assert.ThrowsAnyAsync<Exception>(() => alice.Client.RenewAsync(spent, CancellationToken.None));
+        Assert.True(refused is VoiceAuthException or OperationCanceledException);
         await alice.Client.Frames.Completion.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.True(changed);
         Assert.False(alice.Client.Connected);
