@@ -1,7 +1,3 @@
-using System.Buffers.Binary;
-using System.Net.WebSockets;
-using System.Text.Json;
-
 namespace ZenlaTec.Core;
 
 /// <summary>

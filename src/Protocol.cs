@@ -1,15 +1,5 @@
 using System.Buffers.Binary;
-using System.Buffers;
-using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.IO;
-using Microsoft.Win32;
-using System.Net.Quic;
-using System.Net.Security;
-using System.Net.WebSockets;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Collections.Concurrent;
 
 namespace ZenlaTec.Core;
 

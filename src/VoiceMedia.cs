@@ -1,5 +1,3 @@
-using System.Buffers.Binary;
-using System.Net.Quic;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 
