@@ -133,7 +133,7 @@ public sealed class GroupCipher : IDisposable
 
     public VoiceFrame Protect(VoiceFrame frame, NetGrant grant)
     {
-        if (frame.Opus.Length is < 1 or > 1275) throw new VoiceAuthException();
+        if (frame.Opus.Length is < 1 or > VoiceProtocol.MaxOpusBytes) throw new VoiceAuthException();
         if (!grant.GroupEncrypted) return frame;
         lock (_sync)
         {
@@ -142,7 +142,7 @@ public sealed class GroupCipher : IDisposable
                 throw new VoiceAuthException();
             // Output is tag(4) + epoch(8) + nonce(12) + tag(16) + ciphertext, so a 1275-byte
             // payload becomes 1315 bytes.
-            var encrypted = new byte[frame.Opus.Length + 40];
+            var encrypted = new byte[frame.Opus.Length + VoiceProtocol.ManagedEnvelopeBytes];
             "OVG1"u8.CopyTo(encrypted);
             BinaryPrimitives.WriteInt64BigEndian(encrypted.AsSpan(4), _current.Epoch);
             // Each frame gets a fresh random 96-bit nonce, because the same key serves many
@@ -158,8 +158,8 @@ public sealed class GroupCipher : IDisposable
     public VoiceFrame? Unprotect(VoiceFrame frame, NetGrant grant)
     {
         if (!grant.GroupEncrypted)
-            return frame.Opus.Length <= 1275 ? frame : null;
-        if (grant.Scope != "tenant" || frame.Opus.Length <= 40 || frame.Opus.Length > 1315 ||
+            return frame.Opus.Length <= VoiceProtocol.MaxOpusBytes ? frame : null;
+        if (grant.Scope != "tenant" || frame.Opus.Length <= VoiceProtocol.ManagedEnvelopeBytes || frame.Opus.Length > VoiceProtocol.MaxMediaBytes ||
             !frame.Opus.AsSpan(0, 4).SequenceEqual("OVG1"u8)) return null;
         lock (_sync)
         {
@@ -170,7 +170,7 @@ public sealed class GroupCipher : IDisposable
             // decrypt before Commit.
             if (!_current.Values.TryGetValue((frame.NetId, epoch), out var key) &&
                 _pending?.Values.TryGetValue((frame.NetId, epoch), out key) != true) return null;
-            var plainText = new byte[frame.Opus.Length - 40];
+            var plainText = new byte[frame.Opus.Length - VoiceProtocol.ManagedEnvelopeBytes];
             try
             {
                 using var aes = new AesGcm(key, 16);

@@ -39,7 +39,7 @@ public sealed class QuicWire : IVoiceWire, IAsyncDisposable
         if (!QuicConnection.IsSupported || endpoint.Scheme != "https") throw new NotSupportedException("Secure QUIC is unavailable.");
         var tls = new SslClientAuthenticationOptions
         {
-            ApplicationProtocols = [new SslApplicationProtocol("zenlatec-v1")],
+            ApplicationProtocols = [new SslApplicationProtocol(VoiceProtocol.Alpn)],
             TargetHost = endpoint.DnsSafeHost
         };
         if (testCertificateSha256 is not null)
@@ -158,7 +158,7 @@ public sealed class QuicWire : IVoiceWire, IAsyncDisposable
     {
         // The sender allows up to 65535 bytes of control data, but a server reading them accepts
         // only 12288.
-        int maxLength = message.Kind == WireKind.Audio ? 1462 : 65535;
+        int maxLength = message.Kind == WireKind.Audio ? 1462 : VoiceProtocol.MaxControlBytes;
         if (message.Data.Length < 1 || message.Data.Length > maxLength) throw new InvalidDataException("Oversized stream.");
         var bytes = new byte[message.Data.Length + 3];
         bytes[0] = (byte)message.Kind;

@@ -136,12 +136,12 @@ public sealed partial class TicketValidator
         // Padding is put back to a multiple of 4; for example, 86 characters become 88.
         return Convert.FromBase64String(standard.PadRight((standard.Length + 3) / 4 * 4, '='));
     }
-    private bool AcceptsNetwork(NetGrant grant) => (!grant.ParticipantOrganizer || (grant.Scope == "participant" && grant.CanTransmit)) && grant.Scope switch
+    private bool AcceptsNetwork(NetGrant grant) => (!grant.ParticipantOrganizer || (grant.Scope == VoiceProtocol.ParticipantScope && grant.CanTransmit)) && grant.Scope switch
     {
         "tenant" => !grant.Community && grant.Id != VoiceProtocol.GlobalNetId && grant.Id != VoiceProtocol.EmergencyNetId,
         "global" => FrequencyGrants.IsPublic(grant),
         "emergency" => !grant.Community && grant.Id == VoiceProtocol.EmergencyNetId && !grant.GroupEncrypted && grant.FrequencyHundredths == 200000,
-        "participant" => !grant.Community && !grant.GroupEncrypted && grant.FrequencyHundredths is null && grant.PlanNetId is null && grant.Id != VoiceProtocol.GlobalNetId && grant.Id != VoiceProtocol.EmergencyNetId && grant.Id != VoiceProtocol.MediaProbeId,
+        VoiceProtocol.ParticipantScope => !grant.Community && !grant.GroupEncrypted && grant.FrequencyHundredths is null && grant.PlanNetId is null && grant.Id != VoiceProtocol.GlobalNetId && grant.Id != VoiceProtocol.EmergencyNetId && grant.Id != VoiceProtocol.MediaProbeId,
         _ => false
     };
 }

@@ -184,7 +184,7 @@ public sealed class VoiceClient : IAsyncDisposable
         var frame = new VoiceFrame(netId, _cipher?.ProfileId ?? Guid.Empty, (ulong)_sequences.AddOrUpdate(netId, 1, (_, prior) => checked(prior + 1)),
             DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + Interlocked.Read(ref _clockOffset), opus.ToArray(), _cipher?.SessionId ?? Guid.Empty,
             _cipher?.OrgId ?? Guid.Empty);
-        var participantScope = grant.Scope == "participant";
+        var participantScope = grant.Scope == VoiceProtocol.ParticipantScope;
         var pinned = _participantMedia?.HasPin(netId) == true;
         // Participant-scoped nets and pinned nets go through participant sealing only. If the
         // scope and the pin disagree, the frame is silently not sent.
@@ -257,7 +257,7 @@ public sealed class VoiceClient : IAsyncDisposable
             if (!_frequencyKeySupported)
             {
                 var probe = await ExchangeFrequencyControlAsync(
-                    new ClientControl("ping", null, Features: "frequency-key-v1"), operation.Token);
+                    new ClientControl("ping", null, Features: FrequencyGrants.FrequencyKeyFeature), operation.Token);
                 _frequencyKeySupported = probe == "frequency-key-supported";
                 if (!_frequencyKeySupported) throw new InvalidOperationException("The relay needs the frequency key update.");
             }
@@ -387,7 +387,7 @@ public sealed class VoiceClient : IAsyncDisposable
         {
             // A random 24-byte nonce is matched against the echo, which arrives either as a
             // control reply or as a media frame.
-            var nonce = System.Security.Cryptography.RandomNumberGenerator.GetBytes(24);
+            var nonce = System.Security.Cryptography.RandomNumberGenerator.GetBytes(VoiceProtocol.MediaProbeBytes);
             var reply = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             lock (_sequences) _pendingMediaProbe = (nonce, reply);
             var start = Environment.TickCount64;
@@ -482,7 +482,7 @@ public sealed class VoiceClient : IAsyncDisposable
                             control.ExpiresAt > DateTimeOffset.UtcNow.ToUnixTimeSeconds() &&
                             control.ExpiresAt <= DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 30 &&
                             (control.SelectedNet is not { } selected || control.Nets.Any(n => n.Id == selected && n.CanTransmit)) &&
-                            (_participantNetId is not { } previous || control.Nets.Any(n => n.Id == previous && n.Scope == "participant")))
+                            (_participantNetId is not { } previous || control.Nets.Any(n => n.Id == previous && n.Scope == VoiceProtocol.ParticipantScope)))
                         {
                             // Transport and credential fields are carried over from the existing
                             // state and are never taken from a renewal.
@@ -606,7 +606,7 @@ public sealed class VoiceClient : IAsyncDisposable
 
     private VoiceFrame? OpenMedia(VoiceFrame frame, NetGrant grant)
     {
-        var participantScope = grant.Scope == "participant";
+        var participantScope = grant.Scope == VoiceProtocol.ParticipantScope;
         var pinned = _participantMedia?.HasPin(frame.NetId) ?? false;
         if (participantScope || pinned)
         {
@@ -616,7 +616,7 @@ public sealed class VoiceClient : IAsyncDisposable
             var opened = participant.Open(frame);
             // A payload outside 1..1275 bytes is rejected after opening. 1275 is the largest Opus
             // frame.
-            if (opened is null || opened.Length is < 1 or > 1275) return null;
+            if (opened is null || opened.Length is < 1 or > VoiceProtocol.MaxOpusBytes) return null;
             return frame with { Opus = opened };
         }
         lock (_frequencySync)

@@ -39,7 +39,7 @@ public sealed class FrequencyCipher : IDisposable {
     }
   }
   public VoiceFrame Protect(VoiceFrame frame) {
-    if (frame.Opus.Length is < 1 or > 1275) throw new VoiceAuthException();
+    if (frame.Opus.Length is < 1 or > VoiceProtocol.MaxOpusBytes) throw new VoiceAuthException();
     var sealed_ = new byte[HeaderBytes + frame.Opus.Length];
     "OVE1"u8.CopyTo(sealed_);
     RandomNumberGenerator.Fill(sealed_.AsSpan(4, 12));

@@ -14,7 +14,7 @@ public sealed class WebSocketWire : IVoiceWire
     {
         if (endpoint.Scheme != Uri.UriSchemeHttps) throw new ArgumentException("HTTPS is required.");
         var ws = new ClientWebSocket();
-        ws.Options.AddSubProtocol("zenlatec-v1");
+        ws.Options.AddSubProtocol(VoiceProtocol.Alpn);
         ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(10);
         if (testCertificateSha256 is not null)
         {
@@ -46,7 +46,7 @@ public sealed class WebSocketWire : IVoiceWire
         if (total < 2) throw new InvalidDataException("Empty message.");
         // Any kind other than Control or Audio gets a limit of zero, so every unknown kind is
         // rejected as oversized because its payload is at least one byte.
-        var kind = (WireKind)buffer[0]; int max = kind == WireKind.Control ? 65_535 : kind == WireKind.Audio ? 1_462 : 0;
+        var kind = (WireKind)buffer[0]; int max = kind == WireKind.Control ? VoiceProtocol.MaxControlBytes : kind == WireKind.Audio ? 1_462 : 0;
         if (total - 1 > max) throw new InvalidDataException("Oversized message.");
         return new WireMessage(kind, buffer.AsSpan(1, total - 1).ToArray());
     }
