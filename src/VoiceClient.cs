@@ -126,15 +126,15 @@ public sealed class VoiceClient : IAsyncDisposable
                 throw new VoiceAuthException();
             // The ticket is presented as a renew right away. Only the server's reply to this
             // request unlocks the client.
-            var selector = new ClientControl("renew", ticket,
+            var renew = new ClientControl("renew", ticket,
                 RequestId: Guid.NewGuid(), ParticipantNetId: participantNetId);
-            await wire.SendAsync(new WireMessage(WireKind.Control, VoiceProtocol.Encode(selector)), cancel.Token);
+            await wire.SendAsync(new WireMessage(WireKind.Control, VoiceProtocol.Encode(renew)), cancel.Token);
             var update = await wire.ReceiveAsync(cancel.Token);
             if (update.Kind != WireKind.Control) throw new VoiceAuthException();
-            var welcome2 = VoiceProtocol.Decode<ServerControl>(update.Data);
-            if (welcome2?.Kind == "error")
+            var reply = VoiceProtocol.Decode<ServerControl>(update.Data);
+            if (reply.Kind == "error")
             {
-                var error = welcome2.Error;
+                var error = reply.Error;
                 // These two server errors mean the ticket itself is no longer usable, so the user
                 // is asked to sign in again.
                 throw new InvalidOperationException(error is "ticket expired" or "invalid control packet"
@@ -144,18 +144,18 @@ public sealed class VoiceClient : IAsyncDisposable
             // The reply must answer this exact request with sequence 1. It must not carry
             // development or certificate fields. It must keep the same session and participant. It
             // must expire within the next 30 s.
-            if (welcome2 is not { Kind: "welcome" } ||
-                welcome2.RequestId != selector.RequestId || welcome2.Sequence != 1 ||
-                welcome2.DevelopmentSession != null || welcome2.ClientCertificates != null || welcome2.SupportedCiphers != null ||
-                welcome2.SessionId != first.SessionId || welcome2.Participant != first.Participant ||
-                welcome2.ServerTime is < 0 ||
-                welcome2.ExpiresAt <= DateTimeOffset.UtcNow.ToUnixTimeSeconds() ||
-                welcome2.ExpiresAt > DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 30)
+            if (reply is not { Kind: "welcome" } ||
+                reply.RequestId != renew.RequestId || reply.Sequence != 1 ||
+                reply.DevelopmentSession != null || reply.ClientCertificates != null || reply.SupportedCiphers != null ||
+                reply.SessionId != first.SessionId || reply.Participant != first.Participant ||
+                reply.ServerTime is < 0 ||
+                reply.ExpiresAt <= DateTimeOffset.UtcNow.ToUnixTimeSeconds() ||
+                reply.ExpiresAt > DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 30)
                 throw new VoiceAuthException();
             // A preselected net must be one the grant lets this client transmit on.
-            if (welcome2.SelectedNet is { } selectedNet && welcome2.Nets.FirstOrDefault(n => n.Id == selectedNet)?.CanTransmit != true)
+            if (reply.SelectedNet is { } selectedNet && reply.Nets.FirstOrDefault(n => n.Id == selectedNet)?.CanTransmit != true)
                 throw new VoiceAuthException();
-            client = new VoiceClient(wire, welcome2, media, participantMedia);
+            client = new VoiceClient(wire, reply, media, participantMedia);
             client._participantNetId = participantNetId;
             // The ping is sent but not awaited. Its reply arrives in the receive loop, where no
             // probe is pending.
@@ -430,10 +430,10 @@ public sealed class VoiceClient : IAsyncDisposable
                 if (message.Kind == WireKind.Control)
                 {
                     var control = VoiceProtocol.Decode<ServerControl>(message.Data)!;
-                    var ourRenewal = control.RequestId != null;
+                    var solicited = control.RequestId != null;
                     // Only unsolicited messages move the clock, by 1/8 of the new error. Example:
                     // an offset of 800 and a new sample of 0 give 700.
-                    if (!ourRenewal && control.ServerTime is >= 0)
+                    if (!solicited && control.ServerTime is >= 0)
                     {
                         var adjusted = control.ServerTime - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                         var currentOffset = Interlocked.Read(ref _clockOffset);
