@@ -6,7 +6,7 @@ using System.Threading.Channels;
 namespace ZenlaTec.Core;
 
 /// <summary>Framed messages over bounded unidirectional QUIC streams.</summary>
-public sealed class QuicWire : IVoiceWire, IAsyncDisposable
+public sealed class QuicWire : IVoiceWire
 {
     private readonly QuicConnection connection;
     private readonly Task _pump;
@@ -177,7 +177,7 @@ public sealed class QuicWire : IVoiceWire, IAsyncDisposable
             var drain = DrainOutboundAsync(stream, message.Kind == WireKind.Audio ? 300 : 3000);
             lock (_outbound) _outbound.Add(drain);
             _ = drain.ContinueWith(done =>
-                { lock (_outbound) _ = _outbound.Remove(done); }, TaskScheduler.Default);
+                { lock (_outbound) _outbound.Remove(done); }, TaskScheduler.Default);
             // Clearing the reference keeps the catch block from releasing the slot a second time
             // after the drain task owns it.
             stream = null;

@@ -429,7 +429,7 @@ public sealed class VoiceClient : IAsyncDisposable
                 var message = await _wire.ReceiveAsync(_stop.Token);
                 if (message.Kind == WireKind.Control)
                 {
-                    var control = VoiceProtocol.Decode<ServerControl>(message.Data)!;
+                    var control = VoiceProtocol.Decode<ServerControl>(message.Data);
                     var solicited = control.RequestId != null;
                     // Only unsolicited messages move the clock, by 1/8 of the new error. Example:
                     // an offset of 800 and a new sample of 0 give 700.

@@ -49,11 +49,11 @@ public sealed class FrequencyCipher : IDisposable {
     return frame with { Opus = sealed_ };
   }
   static void WriteAssociatedData(VoiceFrame frame, Span<byte> data) {
-    "OVE1"u8.CopyTo(data); int ignored;
-    frame.NetId.TryWriteBytes(data.Slice(4, 16), true, out ignored);
-    frame.SpeakerId.TryWriteBytes(data.Slice(20, 16), true, out ignored);
-    frame.SessionId.TryWriteBytes(data.Slice(36, 16), true, out ignored);
-    frame.OrgId.TryWriteBytes(data.Slice(52, 16), true, out ignored);
+    "OVE1"u8.CopyTo(data);
+    frame.NetId.TryWriteBytes(data.Slice(4, 16), true, out _);
+    frame.SpeakerId.TryWriteBytes(data.Slice(20, 16), true, out _);
+    frame.SessionId.TryWriteBytes(data.Slice(36, 16), true, out _);
+    frame.OrgId.TryWriteBytes(data.Slice(52, 16), true, out _);
     BinaryPrimitives.WriteUInt64BigEndian(data.Slice(68,8), frame.Sequence);
     BinaryPrimitives.WriteInt64BigEndian(data.Slice(76,8), frame.SentAt);
   }
@@ -64,12 +64,12 @@ public static class FrequencyGrants {
   public const string FrequencyKeyFeature = "frequency-key-v1";
   static readonly byte[] FrequencyPrefix = [0x4f,0x3b,0x58,0xe1,0xec,0x2c,0x47,0x01,0xaf,0x01,0,0,0x00];
   public static bool IsKeyedFrequencyId(Guid id) {
-    Span<byte> b = stackalloc byte[16]; int ignored; id.TryWriteBytes(b, true, out ignored);
+    Span<byte> b = stackalloc byte[16]; id.TryWriteBytes(b, true, out _);
     if (!b[..13].SequenceEqual(FrequencyPrefix)) return false;
     // The last three bytes hold the frequency, which must be 1 to 199999; frequency 0 maps to the
     // global net instead.
-    ignored = b[13] << 16 | b[14] << 8 | b[15];
-    return ignored is > 0 and < 200000;
+    var frequency = b[13] << 16 | b[14] << 8 | b[15];
+    return frequency is > 0 and < 200000;
   }
   public static bool CanUseFrequencyKey(NetGrant grant) => IsPublic(grant) && IsKeyedFrequencyId(grant.Id);
   public static Guid PublicId(int frequency) {
